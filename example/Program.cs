@@ -24,15 +24,15 @@ namespace Example
 			outlook.Inspectors.Add(message);
 			Outlook.MailItem answer = message.ReplyAll();
 			outlook.Inspectors.Add(answer);
-			Print(answer);
+			Print("Window", answer);
 
 			outlook.ActiveExplorer().AddToSelection(message);
-			Print(outlook.ActiveExplorer().ReplyAll());
+			Print("Reading pane", outlook.ActiveExplorer().ReplyAll());
 		}
 
-		private static void Print(Outlook.MailItem answer)
+		private static void Print(string where, Outlook.MailItem answer)
 		{
-			Console.Write(answer.Subject + ", on behalf of " + answer.SentOnBehalfOfName + ", to");
+			Console.Write(where + ": " + answer.Subject + ", on behalf of " + answer.SentOnBehalfOfName + ", to");
 			for (int i = 1; i <= answer.Recipients.Count; i++)
 				Console.Write(" " + answer.Recipients[i].Name);
 			Console.WriteLine();

@@ -1,4 +1,4 @@
-/* Stand-in for user32.dll on Linux: RegisterWindowMessageW, the one function that SendAsDL imports. */
+/* Stand-in for user32.dll: the RegisterWindowMessageW that SendAsDL imports. */
 #include <stdlib.h>
 #include <string.h>
 
