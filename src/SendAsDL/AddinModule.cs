@@ -81,12 +81,9 @@ namespace SendAsDL
 				Outlook.MailItem oMailItem = currentItem as Outlook.MailItem;
 				if (oMailItem != null)
 				{
-					if (oMailItem != null)
+					if (string.IsNullOrEmpty(oMailItem.EntryID) && !oMailItem.Sent)
 					{
-						if (string.IsNullOrEmpty(oMailItem.EntryID) && !oMailItem.Sent)
-						{
-							SendMessage((int)uModifyEmailDL);
-						}
+						SendMessage((int)uModifyEmailDL);
 					}
 				}
 			}
@@ -149,31 +146,28 @@ namespace SendAsDL
 			Outlook.MailItem oMI = itemObject as Outlook.MailItem;
 			if (oMI != null)
 			{
-				if (oMI != null)
+				if (string.IsNullOrEmpty(oMI.EntryID) && !oMI.Sent)
 				{
-					if (string.IsNullOrEmpty(oMI.EntryID) && !oMI.Sent)
+					Outlook.Explorer olExplorer = OutlookApp.ActiveExplorer();
+					if (olExplorer != null)
 					{
-						Outlook.Explorer olExplorer = OutlookApp.ActiveExplorer();
-						if (olExplorer != null)
+						Outlook.Selection olSelection = olExplorer.Selection;
+						if (olSelection != null)
 						{
-							Outlook.Selection olSelection = olExplorer.Selection;
-							if (olSelection != null)
+							Outlook.MailItem oMailItem;
+							var currentItem = (olSelection.Count == 1) ? olSelection[1] : null;
+							oMailItem = currentItem as Outlook.MailItem;
+							if (oMailItem != null)
 							{
-								Outlook.MailItem oMailItem;
-								var currentItem = (olSelection.Count == 1) ? olSelection[1] : null;
-								oMailItem = currentItem as Outlook.MailItem;
-								if (oMailItem != null)
-								{
-									ModifySenderAndRecipients(oMailItem, oMI);
-								
-									Marshal.ReleaseComObject(oMailItem);
-								}
-
-								Marshal.ReleaseComObject(olSelection);
+								ModifySenderAndRecipients(oMailItem, oMI);
+							
+								Marshal.ReleaseComObject(oMailItem);
 							}
 
-							Marshal.ReleaseComObject(olExplorer);
+							Marshal.ReleaseComObject(olSelection);
 						}
+
+						Marshal.ReleaseComObject(olExplorer);
 					}
 				}
 			}
