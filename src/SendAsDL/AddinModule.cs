@@ -99,8 +99,7 @@ namespace SendAsDL
 				{
 					var currentItem = olInspector.CurrentItem;
 
-					Outlook.MailItem oMI;
-					oMI = currentItem as Outlook.MailItem;
+					Outlook.MailItem oMI = currentItem as Outlook.MailItem;
 					if (oMI != null)
 					{
 						string sConversationIndex = oMI.ConversationIndex;
@@ -114,7 +113,7 @@ namespace SendAsDL
 								{
 									for (int i = 1; i <= olInspectors.Count; i++)
 									{
-										Outlook.Inspector olInspector2 = olInspectors[i] as Outlook.Inspector;
+										Outlook.Inspector olInspector2 = olInspectors[i];
 										if (olInspector2 != null)
 										{
 											var currentItem2 = olInspector2.CurrentItem;
@@ -154,9 +153,8 @@ namespace SendAsDL
 						Outlook.Selection olSelection = olExplorer.Selection;
 						if (olSelection != null)
 						{
-							Outlook.MailItem oMailItem;
 							var currentItem = (olSelection.Count == 1) ? olSelection[1] : null;
-							oMailItem = currentItem as Outlook.MailItem;
+							Outlook.MailItem oMailItem = currentItem as Outlook.MailItem;
 							if (oMailItem != null)
 							{
 								ModifySenderAndRecipients(oMailItem, oMI);
