@@ -201,10 +201,10 @@ namespace SendAsDL
 							{
 								if ((oRc.DisplayType == Outlook.OlDisplayType.olDistList) && UserIsMemberOfDL(oRc.AddressEntry))
 								{
-									string sMessageClass = oMailItem.Subject;
-									if (!sMessageClass.Contains("SendAsDL DEMO VERSION"))
+									string sSubject = oMailItem.Subject;
+									if (!sSubject.Contains("SendAsDL DEMO VERSION"))
 									{
-										oMailItem.Subject = "SendAsDL DEMO VERSION " + sMessageClass;
+										oMailItem.Subject = "SendAsDL DEMO VERSION " + sSubject;
 									}
 
 									RemoveSenderFromRecipients(oMailItem, oRc.Name);
